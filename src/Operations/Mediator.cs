@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Manager.Operations
+{
+    /// <summary>
+    /// A string-keyed publish/subscribe shared by the whole process; the static maps keep every
+    /// callback until it is unregistered.
+    /// </summary>
+    public static class Mediator
+    {
+        static IDictionary<string, List<Action<Object>>> pl_dict = new Dictionary<string, List<Action<object>>>();
+        static IDictionary<string, List<Task<Object>>> task_dict = new Dictionary<string, List<Task<object>>>();
+
+        public static void Subscribe(string token, Action<Object> callback)
+        {
+            if (pl_dict.ContainsKey(token) == false)
+            {
+                var actionList = new List<Action<Object>>();
+                actionList.Add(callback);
+                pl_dict.Add(token, actionList);
+            }
+            else
+            {
+
+                bool duplicate = false;
+
+                // Duplicates are judged only by the method's signature text, so the same method on
+                // a second instance is not added.
+                foreach (Action<Object> action in pl_dict[token])
+                {
+                    if (action.Method.ToString() == callback.Method.ToString())
+                    {
+                        duplicate = true;
+                    }
+                }
+
+                if (!duplicate)
+                {
+                    pl_dict[token].Add(callback);
+                }
+            }
+
+        }
+
+        public static void Subscribe(string token, Task<Object> callback)
+        {
+            if (task_dict.ContainsKey(token) == false)
+            {
+                var actionList = new List<Task<Object>>();
+                actionList.Add(callback);
+                task_dict.Add(token, actionList);
+            }
+            else
+            {
+
+                bool duplicate = false;
+
+                foreach (Task<Object> task in task_dict[token])
+                {
+                    // Task subscriptions are deduplicated by reference only.
+                    if (task == callback)
+                    {
+                        duplicate = true;
+                    }
+                }
+
+                if(!duplicate)
+                {
+                    task_dict[token].Add(callback);
+                }
+            }
+
+        }
+
+        public static void Unregister(string token, Action<Object> callback)
+        {
+            if (pl_dict.ContainsKey(token) == true)
+            {
+                // Removal matches target and method, so only the exact registered delegate is
+                // dropped.
+                pl_dict[token].Remove(callback);
+            }
+        }
+
+        public static void Publish(string token, object args)
+        {
+            // A token with no subscribers is ignored.
+            if (pl_dict.ContainsKey(token) == true)
+            {
+                // Callbacks run in subscription order; subscribing or unregistering on this token
+                // from inside one changes the list being enumerated and throws.
+                foreach (Action<Object> callback in pl_dict[token])
+                    callback(args);
+            }
+        }
+    }
+}
