@@ -70,7 +70,7 @@ namespace Manager
         /// <summary>
         /// Each array is indexed by Index. Blank nullable fields stay null.
         /// </summary>
-        public Dictionary<int, object[]> product_db = new Dictionary<int, object[]>();
+        public Dictionary<int, dynamic[]> product_db = new Dictionary<int, dynamic[]>();
 
         private string _filepath = "";
 

@@ -63,9 +63,8 @@ namespace Manager.Models
 
         public void Reset()
         {
-            // The new memory goes into a local and is dropped, so the ModbusMemory field is left
-            // unchanged by Reset.
-            ModbusMemory mm = new ModbusMemory();
+            // A fresh register memory, so no value read from the last probe is shown for the next.
+            ModbusMemory = new ModbusMemory();
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ using Manager.Operations;
 using System.Windows;
 using System.Threading.Tasks;
 using Manager.Properties;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using Manager.Resources.Languages;
 
 namespace Manager.ViewModels

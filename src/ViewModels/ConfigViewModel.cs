@@ -11,7 +11,7 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using Manager.Properties;
 using System.Windows.Controls.Primitives;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using Manager.Operations;
 using System.Linq;
 using Manager.Resources.Languages;
@@ -115,7 +115,7 @@ namespace Manager.ViewModels
             set
             {
                 _selectedTab = value;
-                NotifyPropertyChanged("Selected");
+                NotifyPropertyChanged("SelectedTab");
             }
         }
 
@@ -1146,7 +1146,7 @@ namespace Manager.ViewModels
                         _payload = _register.ValueBuff;
                         break;
                     case "Device_Locale":
-                        _index = (GetParameterIndex(Locale, DeviceLocale));
+                        _index = (GetParameterIndex(Locale, SelectedLocale));
                         if (_index == -1)
                         {
                             continue;
@@ -1195,7 +1195,7 @@ namespace Manager.ViewModels
 
                     await Task.Run(() => Mediator.Publish("ModbusCommsTx", _object));
                     //log error if unsuccessful
-                    if (_probe.ActiveError != MainProbe.Errors.NO_ERROR)
+                    if (_probe.ActiveError != MainProbe.ErrorCodes.NONE)
                     {
                         Dictionary<string, string> _error_object = new Dictionary<string, string>() {
                             { "Source", "Config" },

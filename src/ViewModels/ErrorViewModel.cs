@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
 using System.Windows.Input;
+using Microsoft.Win32;
 using Manager.Models;
 using Manager.Operations;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 
 namespace Manager.ViewModels
 {
@@ -64,7 +67,18 @@ namespace Manager.ViewModels
             Visibility = "Hidden";
         }
 
-        private void SaveErrorLog() { }
+        /// <summary>
+        /// Writes every row, the header first, one line a row with tab-separated Source, Object
+        /// and Error. Cancelling the dialog writes nothing.
+        /// </summary>
+        private void SaveErrorLog()
+        {
+            SaveFileDialog dlg = new SaveFileDialog() { Filter = "Text files (*.txt)|*.txt|All files (*.*)|*.*", FileName = "ErrorLog.txt" };
+            if (dlg.ShowDialog() == true)
+            {
+                File.WriteAllLines(dlg.FileName, ErrorLogs.Select(log => $"{log.Source?.Trim()}\t{log.Object?.Trim()}\t{log.Error?.Trim()}"));
+            }
+        }
 
         /// <summary>
         /// The argument must be a Dictionary&lt;string, string&gt; or the cast throws; reports

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using Manager.Models;
 using Manager.Operations;
 using Manager.Resources.Languages;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 
 namespace Manager.ViewModels
@@ -346,7 +346,7 @@ namespace Manager.ViewModels
 
                 // ActiveError is read straight after the publish, so this check only reflects the
                 // send if ModbusCommsTx has finished by the time Publish returns.
-                if (Probe.ActiveError != MainProbe.Errors.NO_ERROR)
+                if (Probe.ActiveError != MainProbe.ErrorCodes.NONE)
                 {
                     Dictionary<string, string> error_dict = new();
                     error_dict["Source"] = "Firmware Update";
@@ -434,7 +434,7 @@ namespace Manager.ViewModels
                 dict["Processor"] = "ST";
                 Mediator.Publish("ModbusCommsTx", dict);
 
-                if (Probe.ActiveError != MainProbe.Errors.NO_ERROR)
+                if (Probe.ActiveError != MainProbe.ErrorCodes.NONE)
                 {
                     Dictionary<string, string> error_dict = new();
                     error_dict["Source"] = "Firmware Update";

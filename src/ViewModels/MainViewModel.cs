@@ -4,7 +4,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Manager.Models;
 using Manager.Operations;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 
 namespace Manager.ViewModels
 {
@@ -102,6 +102,7 @@ namespace Manager.ViewModels
             Tabs.Add(new ConfigViewModel(_probe));
             Tabs.Add(new MeasurementsViewModel(_probe));
             Tabs.Add(new DiagnosticsViewModel(_probe));
+            Tabs.Add(new FirmwareUpdateViewModel(_probe));
             
             Button_OpenSettings = new RelayCommand(OpenSettingsWindow, ButtonIsEnabled);
             Button_OpenErrors = new RelayCommand(OpenErrorsWindow, ButtonIsEnabled);

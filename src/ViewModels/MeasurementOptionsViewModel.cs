@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using OxyPlot.Wpf;
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,7 @@ using System.Windows.Threading;
 using System.Windows.Input;
 using Manager.Operations;
 using Manager.Models;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using System.Dynamic;
 using Manager.Resources.Languages;
 

@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -192,12 +192,12 @@ namespace Manager.ViewModels
                     return;
                 }
             }
-            ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Unit_Serial] = _unit_serial_number;
-            ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Build_Date] = _build_date;
-            ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Device_Locale] = _device_locale;
-            ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.FW_Version] = _fw_version;
+            ProductionDB.product_db[_mui][(int)Database.Index.UNIT_SERIAL_NO] = _unit_serial_number;
+            ProductionDB.product_db[_mui][(int)Database.Index.UNIT_MFR_DATE] = _build_date;
+            ProductionDB.product_db[_mui][(int)Database.Index.LANGUAGE] = _device_locale;
+            ProductionDB.product_db[_mui][(int)Database.Index.FW_VERSION] = _fw_version;
             // Marks this row as finished.
-            ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Production_Complete] = 1;
+            ProductionDB.product_db[_mui][(int)Database.Index.UPDATE_HISTORY] = 1;
 
             // On failure the in-memory row already holds the new values. Until a reload, the next
             // save's check will report this row as changed.
@@ -246,15 +246,15 @@ namespace Manager.ViewModels
             // Convert.ToInt32 throws FormatException on a non-numeric index.
             _mui = Convert.ToInt32(new_data["index"]);
 
-            DtbsMfrSerialNumber = ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Mfr_Serial];
+            DtbsMfrSerialNumber = ProductionDB.product_db[_mui][(int)Database.Index.MFR_SERIAL_NO];
             // Day first, two-digit day and month, four-digit year. In .NET the '/' is replaced by
             // the current culture's date separator, so the shown separator can differ.
-            DtbsMfrDate = ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Mfr_Date].ToString("dd/MM/yyyy");
-            DtbsPCBVersion = ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.PCB_Version];
-            DtbsUnitSerialNumber = ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Unit_Serial];
-            DtbsBuildDate = ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Build_Date];
-            DtbsDeviceLocale = ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.Device_Locale];
-            DtbsFWVersion = ProductionDB.product_db[_mui][(int)ProductionDatabase_Usage_Map.FW_Version];
+            DtbsMfrDate = ProductionDB.product_db[_mui][(int)Database.Index.MFR_DATE].ToString("dd/MM/yyyy");
+            DtbsPCBVersion = ProductionDB.product_db[_mui][(int)Database.Index.HW_REV];
+            DtbsUnitSerialNumber = ProductionDB.product_db[_mui][(int)Database.Index.UNIT_SERIAL_NO];
+            DtbsBuildDate = ProductionDB.product_db[_mui][(int)Database.Index.UNIT_MFR_DATE];
+            DtbsDeviceLocale = ProductionDB.product_db[_mui][(int)Database.Index.LANGUAGE];
+            DtbsFWVersion = ProductionDB.product_db[_mui][(int)Database.Index.FW_VERSION];
 
             UnitSerialNumber = new_data["Serial_Number"];
             BuildDate = new_data["BuildDate"];

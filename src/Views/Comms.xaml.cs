@@ -11,7 +11,7 @@ namespace Manager.Views
     {
         /// <summary>
         /// InitializeComponent builds the layout. The probe address box binds two-way to
-        /// ModbusCommsHelper.Settings.
+        /// CommsViewModel.ModbusAddr.
         /// </summary>
         public Comms()
         {

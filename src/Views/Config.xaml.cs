@@ -8,8 +8,9 @@ namespace Manager.Views
     public partial class Config : UserControl
     {
         /// <summary>
-        /// InitializeComponent builds the layout. The list boxes bind to
-        /// ModbusCommsHelper.ConfigurationSettings strings.
+        /// InitializeComponent builds the layout. Every control binds to ConfigViewModel, the
+        /// DataContext that App.xaml's DataTemplate gives this view; the production tab shows the
+        /// view model's production fields.
         /// </summary>
         public Config()
         {

@@ -110,6 +110,18 @@ namespace Manager.Resources.Languages {
             }
         }
         
+        public static string Button_Connection_OnlineHelp {
+            get {
+                return ResourceManager.GetString("Button_Connection_OnlineHelp", resourceCulture);
+            }
+        }
+        
+        public static string Button_Connection_ProbeHardware {
+            get {
+                return ResourceManager.GetString("Button_Connection_ProbeHardware", resourceCulture);
+            }
+        }
+        
         public static string Button_ExpandCollapse {
             get {
                 return ResourceManager.GetString("Button_ExpandCollapse", resourceCulture);
@@ -143,6 +155,72 @@ namespace Manager.Resources.Languages {
         public static string Caption_MainWindow {
             get {
                 return ResourceManager.GetString("Caption_MainWindow", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_AppName {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_AppName", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_BidirectionalVelocity {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_BidirectionalVelocity", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_DeviceName {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_DeviceName", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_DirectionReversal {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_DirectionReversal", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_FailHoldOffCount {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_FailHoldOffCount", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_HistogramAveraging {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_HistogramAveraging", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_MeasurementInterval {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_MeasurementInterval", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_MeasurementLimit {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_MeasurementLimit", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_MeasurementTime {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_MeasurementTime", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_NoiseSuppression {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_NoiseSuppression", resourceCulture);
+            }
+        }
+        
+        public static string Collapsible_Configuration_VelocitySignalQualityCutOff {
+            get {
+                return ResourceManager.GetString("Collapsible_Configuration_VelocitySignalQualityCutOff", resourceCulture);
             }
         }
         
@@ -281,6 +359,66 @@ namespace Manager.Resources.Languages {
         public static string GetValue {
             get {
                 return ResourceManager.GetString("GetValue", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Configuration_FirmwareConfiguration {
+            get {
+                return ResourceManager.GetString("GroupBox_Configuration_FirmwareConfiguration", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Configuration_HardwareConfiguration {
+            get {
+                return ResourceManager.GetString("GroupBox_Configuration_HardwareConfiguration", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Configuration_ModbusBaudRate {
+            get {
+                return ResourceManager.GetString("GroupBox_Configuration_ModbusBaudRate", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Configuration_ModbusParity {
+            get {
+                return ResourceManager.GetString("GroupBox_Configuration_ModbusParity", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Connection_ProbeCms {
+            get {
+                return ResourceManager.GetString("GroupBox_Connection_ProbeCms", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Connection_ProbeFirmwareVersion {
+            get {
+                return ResourceManager.GetString("GroupBox_Connection_ProbeFirmwareVersion", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Connection_ProbeInformation {
+            get {
+                return ResourceManager.GetString("GroupBox_Connection_ProbeInformation", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Connection_ProbeProductType {
+            get {
+                return ResourceManager.GetString("GroupBox_Connection_ProbeProductType", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Connection_ProbeSerialNumber {
+            get {
+                return ResourceManager.GetString("GroupBox_Connection_ProbeSerialNumber", resourceCulture);
+            }
+        }
+        
+        public static string GroupBox_Connection_ProbeUserAccess {
+            get {
+                return ResourceManager.GetString("GroupBox_Connection_ProbeUserAccess", resourceCulture);
             }
         }
         
@@ -671,6 +809,108 @@ namespace Manager.Resources.Languages {
         public static string Timeseries {
             get {
                 return ResourceManager.GetString("Timeseries", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_AppName {
+            get {
+                return ResourceManager.GetString("Tooltip_AppName", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_BidirectionalVelocity {
+            get {
+                return ResourceManager.GetString("Tooltip_BidirectionalVelocity", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_DeviceName {
+            get {
+                return ResourceManager.GetString("Tooltip_DeviceName", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_DirectionReversal {
+            get {
+                return ResourceManager.GetString("Tooltip_DirectionReversal", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_FailHoldOffCount {
+            get {
+                return ResourceManager.GetString("Tooltip_FailHoldOffCount", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_HistogramAveraging {
+            get {
+                return ResourceManager.GetString("Tooltip_HistogramAveraging", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_MeasurementInterval {
+            get {
+                return ResourceManager.GetString("Tooltip_MeasurementInterval", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_MeasurementLimit {
+            get {
+                return ResourceManager.GetString("Tooltip_MeasurementLimit", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_MeasurementTime {
+            get {
+                return ResourceManager.GetString("Tooltip_MeasurementTime", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_ModbusBaudRate {
+            get {
+                return ResourceManager.GetString("Tooltip_ModbusBaudRate", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_ModbusParity {
+            get {
+                return ResourceManager.GetString("Tooltip_ModbusParity", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_NoiseSuppression {
+            get {
+                return ResourceManager.GetString("Tooltip_NoiseSuppression", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_RefreshComPort {
+            get {
+                return ResourceManager.GetString("Tooltip_RefreshComPort", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_RefreshFirmwareVersion {
+            get {
+                return ResourceManager.GetString("Tooltip_RefreshFirmwareVersion", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_RefreshHardwareVersion {
+            get {
+                return ResourceManager.GetString("Tooltip_RefreshHardwareVersion", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_ShowConnectionOptions {
+            get {
+                return ResourceManager.GetString("Tooltip_ShowConnectionOptions", resourceCulture);
+            }
+        }
+        
+        public static string Tooltip_VelocitySignalQualityCutOff {
+            get {
+                return ResourceManager.GetString("Tooltip_VelocitySignalQualityCutOff", resourceCulture);
             }
         }
         
