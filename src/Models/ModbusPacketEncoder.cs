@@ -142,7 +142,7 @@ namespace Manager.Models
         /// <summary>
         /// CRC-16/Modbus (polynomial 0xA001 reflected, start 0xFFFF) of a_buff[0..a_len).
         /// </summary>
-        public static int Crc(byte[] a_buff, int a_len)
+        private static int Crc(byte[] a_buff, int a_len)
         {
             int crc = 0xFFFF;
             for (int i = 0; i < a_len; i++)
