@@ -1,4 +1,5 @@
 using Manager.Models;
+using Manager.Operations;
 using Manager.Properties;
 using Manager.ViewModels;
 using Xunit;
@@ -167,6 +168,56 @@ namespace Manager.Tests
 
             Assert.Equal(("ft/s", "10%"), (Settings.Default.velocityUnits, Settings.Default.signalQualityRange));
             Assert.Equal("RedrawHistogram", Assert.Single(Sim.Published).Token);
+        }
+
+        [Fact]
+        public void FirmwareUpdateSendsTheImageInNumberedFrames()
+        {
+            ProbeSimulator.Attach(Probe);
+            StoreSampleProbe();
+            // Hardware version "2.1", the ST path: the words come back last first.
+            Sim.Store(40054, (byte)'1', 0, (byte)'2', (byte)'.');
+            ProbeSimulator.Connect(Probe);
+            Sim.Sent.Clear();
+            // The constructor lists "Resources\Binaries"; the ST path reads "Resources/Binaries".
+            Directory.CreateDirectory("Resources\\Binaries");
+            Directory.CreateDirectory("Resources/Binaries");
+            byte[] image = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes("Resources/Binaries/TEST01.bin", image);
+            var firmware = new FirmwareUpdateViewModel(Probe);
+            int refreshes = 0;
+            Mediator.Subscribe("FirmwareUpdateViewModelUpdateGUI", _ => Interlocked.Increment(ref refreshes));
+
+            firmware.Button_ProgramDevice.Execute(null);
+            Assert.Empty(Sim.Sent);
+            Assert.Equal(MainProbe.State.CONNECTED, Probe.Status);
+
+            firmware.SelectedBinary = "TEST01";
+            firmware.Button_ProgramDevice.Execute(null);
+            // The update thread's last step is the second refresh, after ForceDisconnect.
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref refreshes) == 2, TimeSpan.FromSeconds(10)));
+            File.Delete("Resources/Binaries/TEST01.bin");
+
+            Assert.Equal("ForceDisconnect", Assert.Single(Sim.Published).Token);
+            Assert.Equal(new[] { 0, 1, 2 }, Sim.Sent.Select(frame => frame[1] == 0x69 ? frame[2] << 8 | frame[3] : -1));
+            Assert.Equal(image, Sim.Sent.SelectMany(frame => frame.Skip(5).Take(frame[4])));
+        }
+
+        [Fact]
+        public void SettingsWindowSavesThePortOptions()
+        {
+            (Settings.Default.baudRate, Settings.Default.parity, Settings.Default.stopBits) = (19200, "Even", 1);
+            Settings.Default.Save();
+            var settings = new SettingsViewModel();
+
+            settings.SettingsSelectedBaudRate = settings.SettingsBaudRates.Single(rate => rate.Baud == "115200");
+            settings.SettingsSelectedParity = settings.SettingsParities.Single(parity => parity.Parity == "None");
+            settings.SettingsSelectedStopBit = settings.SettingsStopBits.Single(bits => bits.StopBits == "2");
+            settings.Button_SaveSettings.Execute(null);
+            (Settings.Default.baudRate, Settings.Default.parity, Settings.Default.stopBits) = (9600, "Odd", 1);
+            Settings.Default.Reload();
+
+            Assert.Equal((115200, "None", 2), (Settings.Default.baudRate, Settings.Default.parity, Settings.Default.stopBits));
         }
     }
 }

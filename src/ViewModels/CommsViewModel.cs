@@ -585,9 +585,10 @@ namespace Manager.ViewModels
             if (!dictionary.ContainsKey("ControlChar"))
                 return;
             Trace.WriteLine($"ModbusCommsTx, {dictionary["ControlChar"]}");
-            // The error is cleared first, so a code left from an earlier request is not reported
-            // for this one.
+            // The error and the received flag are cleared first, so neither a code nor a success
+            // left from an earlier request is reported for this one.
             Probe.ActiveError = MainProbe.ErrorCodes.NONE;
+            Probe.MsgRxd = false;
 
             num_msgs = _modbus_packet_encoder.BuildModbusMessage(Probe, dictionary);
             // If the encoder produced no packets, nothing is sent and the status is unchanged.

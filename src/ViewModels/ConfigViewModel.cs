@@ -841,7 +841,7 @@ namespace Manager.ViewModels
                 new List<string>() { "Application_Name","Device_Name"},
                 new List<string>() { "Baud_Rate","Stop_Bits","Data_Bits","Parity","Modbus_Server_Address"},
                 new List<string>() { "Measurement_Time","Measurement_Interval","Noise_Suppression","MAMS_Velocity","Velocity_Direction_Reversal","Bi_Directional_Velocity","Velocity_Signal_Quality_To_Fail","Velocity_Fail_Holdoff_Count","Histogram_Averaging"}, 
-                new List<string>() { "Mainstream_Unique_Identifier","Hardware_Serial_Number", "Hardware_Manufacture_Date", "Hardware_Version", "Intrinsic_Safety_Status", "Firmware_Version", "Serial_Number"}
+                new List<string>() { "Mainstream_Unique_Identifier","Hardware_Serial_Number", "Hardware_Manufacture_Date", "Hardware_Version", "Intrinsic_Safety_Status", "Firmware_Version", "Serial_Number", "Device_Locale"}
             };
             // COMMUNICATING makes IsEnabled false, which disables the tab while reads run. Every
             // exit path must set CONNECTED again.
@@ -881,8 +881,8 @@ namespace Manager.ViewModels
         {
             Trace.WriteLine($"Save! {SelectedTab}");
             // This must stay in step with the tab indices. The production list here differs from
-            // Load's: it writes Device_Locale, and it reads back but never writes
-            // Firmware_Version, Hardware_Manufacture_Date and Intrinsic_Safety_Status.
+            // Load's: Load also reads back Firmware_Version, Hardware_Manufacture_Date and
+            // Intrinsic_Safety_Status, which Save never writes.
             List<List<string>> _configuration_parameters = new List<List<string>>() {
                 new List<string>() { "Application_Name","Device_Name"},
                 new List<string>() { "Baud_Rate","Stop_Bits","Data_Bits","Parity","Modbus_Server_Address"},
@@ -951,6 +951,9 @@ namespace Manager.ViewModels
             bool _loggedIn = false;
             foreach (string configuration in _configuration_parameters[SelectedTab])
             {
+                // The bytes as read from the probe, taken before a case's EncodeDatatype replaces
+                // the register's ValueBuff with the payload.
+                var _read = (byte[])_probe.ModbusMemory.GetModbusRegisterValueBuff(configuration);
                 switch (configuration)
                 {
                     case "Device_Name":
@@ -1162,7 +1165,7 @@ namespace Manager.ViewModels
                 };
                 //If data to save is different to data on device only save this
 
-                if (((byte[])_probe.ModbusMemory.GetModbusRegisterValueBuff(configuration)).SequenceEqual(_payload) == false)
+                if (_read.SequenceEqual(_payload) == false)
                 {
                     _somethingChanged = true;
                     var register = _probe.ModbusMemory.GetModbusRegisterInfo(configuration);
