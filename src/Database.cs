@@ -1,4 +1,5 @@
 using System.IO;
+using System.Globalization;
 using Microsoft.VisualBasic.FileIO;
 using System.Diagnostics;
 
@@ -115,8 +116,8 @@ namespace Manager
         /// </summary>
         public bool Write()
         {
-            // Fields are joined without quoting, and null fields become empty.
-            IEnumerable<string> to_write = product_db.Select(x => string.Join(",", x.Value));
+            // Null fields become empty.
+            IEnumerable<string> to_write = product_db.Select(x => string.Join(",", x.Value.Select(ToField)));
             to_write = to_write.Prepend(string.Join(",", HEADERS.Keys.ToArray()));
             try 
             {
@@ -128,6 +129,16 @@ namespace Manager
             }
             
             return true;
+        }
+
+        /// <summary>
+        /// A date is written day first, as Parse reads it; a field holding a comma, a quote or a
+        /// line break is quoted, so it stays one column.
+        /// </summary>
+        private static string ToField(object a_value)
+        {
+            string field = a_value is DateTime date ? date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : Convert.ToString(a_value) ?? "";
+            return field.IndexOfAny([',', '"', '\r', '\n']) < 0 ? field : "\"" + field.Replace("\"", "\"\"") + "\"";
         }
 
         private bool Verify(TextFieldParser a_csv_parser)
@@ -165,6 +176,8 @@ namespace Manager
                 object[] objects = new object[17];
                 int index = 0;
                 string[] temp = a_csv_parser.ReadFields()!;
+                // A row with fewer fields than the header fails the load like a bad value.
+                if (temp.Length < HEADERS.Count) { product_db.Clear(); return false; }
 
                 // attempt to convert all values from string to the expected type stored in HEADERS
                 foreach (var item in HEADERS)
@@ -192,10 +205,9 @@ namespace Manager
                                     objects[index] = temp[index];
                                     break;
                                 case "Date - dd/mm/YYYY":
-                                    // DateTime.Parse follows the current culture, so "03/04/2020"
-                                    // is April 3 only where day comes first. An unparsable date is
-                                    // stored as "" and does not fail the load.
-                                    try { objects[index] = DateTime.Parse(temp[index]); } catch { objects[index] = ""; }
+                                    // Day first in any culture, so "03/04/2020" is April 3. An
+                                    // unparsable date is stored as "" and does not fail the load.
+                                    try { objects[index] = DateTime.ParseExact(temp[index], "d/M/yyyy", CultureInfo.InvariantCulture); } catch { objects[index] = ""; }
                                     break;
                                 case "Hex":
                                     objects[index] = temp[index];
@@ -228,8 +240,8 @@ namespace Manager
                     }
                 }
 
-                // A duplicate MUI makes Add throw out of Load, and rows added before it stay.
-                product_db.Add((int)objects[(int)Index.MUI], objects);
+                // A duplicate MUI fails the load, emptied like a bad value.
+                if (!product_db.TryAdd((int)objects[(int)Index.MUI], objects)) { product_db.Clear(); return false; }
             }
 
             return true;

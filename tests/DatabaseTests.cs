@@ -1,3 +1,4 @@
+using System.Globalization;
 using Manager.Operations;
 using Xunit;
 
@@ -28,7 +29,10 @@ namespace Manager.Tests
         [Fact]
         public void AGoodFileLoadsItsRowsByIdentifier()
         {
-            Assert.Equal((int)Database.ERROR_CODES.OKAY, LoadGoodFile());
+            // Day first even where the culture puts the month first.
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            try { Assert.Equal((int)Database.ERROR_CODES.OKAY, LoadGoodFile()); }
+            finally { CultureInfo.CurrentCulture = new CultureInfo("en-GB"); }
 
             Assert.Equal(new[] { 7, 8 }, _db.product_db.Keys);
             dynamic[] row = _db.product_db[7];
@@ -49,6 +53,13 @@ namespace Manager.Tests
             Assert.Equal((int)Database.ERROR_CODES.TYPE, Load(Header, ",Acme,MS-1003,15/03/2024,PCB4,,,FLOW,,,,,,,0"));
             Assert.Empty(_db.product_db);
 
+            LoadGoodFile();
+            Assert.Equal((int)Database.ERROR_CODES.TYPE, Load(Header, "9,Acme,MS-1003,15/03/2024"));
+            Assert.Empty(_db.product_db);
+
+            Assert.Equal((int)Database.ERROR_CODES.TYPE, Load(Header, "9,Acme,MS-1003,15/03/2024,PCB4,,,FLOW,,,,,,,0", "9,Acme,MS-1004,15/03/2024,PCB4,,,FLOW,,,,,,,0"));
+            Assert.Empty(_db.product_db);
+
             Assert.Equal((int)Database.ERROR_CODES.FILE_DOES_NOT_EXIST, _db.Load(_path + ".missing"));
         }
 
@@ -58,6 +69,7 @@ namespace Manager.Tests
             LoadGoodFile();
             _db.product_db[7][(int)Database.Index.UNIT_SERIAL_NO] = "MP00007";
             _db.product_db[7][(int)Database.Index.UPDATE_HISTORY] = 1;
+            _db.product_db[8][(int)Database.Index.MFR] = "Acme, \"North\"";
 
             Assert.True(_db.Write());
             var reread = new Database();
@@ -66,6 +78,8 @@ namespace Manager.Tests
             Assert.Equal("MP00007", reread.product_db[7][(int)Database.Index.UNIT_SERIAL_NO]);
             Assert.Equal(1f, reread.product_db[7][(int)Database.Index.UPDATE_HISTORY]);
             Assert.Equal("MS-1002", reread.product_db[8][(int)Database.Index.MFR_SERIAL_NO]);
+            Assert.Equal("Acme, \"North\"", reread.product_db[8][(int)Database.Index.MFR]);
+            Assert.Equal(new DateTime(2024, 3, 15), reread.product_db[7][(int)Database.Index.MFR_DATE]);
         }
     }
 
@@ -92,6 +106,14 @@ namespace Manager.Tests
             Mediator.Publish("MediatorTests.Count", null!);
             Mediator.Publish("MediatorTests.NobodyListens", null!);
             Assert.Equal(1, _calls);
+
+            // The same method on two instances reaches both.
+            var first = new List<object>();
+            var second = new List<object>();
+            Mediator.Subscribe("MediatorTests.Add", first.Add);
+            Mediator.Subscribe("MediatorTests.Add", second.Add);
+            Mediator.Publish("MediatorTests.Add", "x");
+            Assert.Equal((1, 1), (first.Count, second.Count));
         }
     }
 }

@@ -30,6 +30,7 @@ namespace Manager.Tests
         [Theory]
         [InlineData("Hardware_Manufacture_Date")]
         [InlineData("Hardware_Version")]
+        [InlineData("Serial_Number")]
         public void EncodedValuesWrittenAndReadBackAreTheSame(string a_name)
         {
             MainProbe probe = ProbeSimulator.Attach();
@@ -37,6 +38,7 @@ namespace Manager.Tests
             object value = register.Datatype == DataTypes.MML ? new DateTime(2023, 11, 28) : "PCB4";
             register.Value = value;
             register.EncodeDatatype();
+            Assert.Equal(register.Len * 2, register.ValueBuff.Length);
 
             Mediator.Publish("ModbusCommsTx", new Dictionary<string, object> { { "ControlChar", MainProbe.ModbusControlChars.WRITE_HOLDING_REGISTER }, { "Register", register }, { "Payload", register.ValueBuff } });
             Assert.True(probe.MsgRxd);

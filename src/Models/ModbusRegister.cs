@@ -232,21 +232,15 @@ namespace Manager.Models
                 case DataTypes.STRING:
                     try
                     {
-                        // Allocates four bytes per register. Text longer than that makes BlockCopy
+                        // Allocates two bytes per register. Text longer than that makes BlockCopy
                         // throw; shorter text is padded with zeros.
-                        ValueBuff = new byte[Len * 4];
+                        ValueBuff = new byte[Len * 2];
                         string _text = Value.ToString();
                         byte[] tmp = System.Text.Encoding.ASCII.GetBytes(_text);
 
+                        // The text stays in the order DecodeDatatype leaves it; the packet encoder
+                        // swaps the two bytes of each word for the wire.
                         Buffer.BlockCopy(tmp, 0, ValueBuff, 0, tmp.Length);
-
-                        // Reverses the 32-bit groups and then the whole array, so each four-byte
-                        // group ends up with its own bytes reversed.
-                        uint[] _values = new uint[ValueBuff.Length / 4];
-                        Buffer.BlockCopy(ValueBuff, 0, _values, 0, ValueBuff.Length);
-                        Array.Reverse(_values);
-                        Buffer.BlockCopy(_values, 0, ValueBuff, 0, _values.Length * 4);
-                        Array.Reverse(ValueBuff);
                     }
                     catch (Exception ex)
                     {

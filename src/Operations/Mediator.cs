@@ -26,11 +26,11 @@ namespace Manager.Operations
 
                 bool duplicate = false;
 
-                // Duplicates are judged only by the method's signature text, so the same method on
-                // a second instance is not added.
+                // A duplicate is the same method on the same instance, so the same method on a
+                // second instance is added.
                 foreach (Action<Object> action in pl_dict[token])
                 {
-                    if (action.Method.ToString() == callback.Method.ToString())
+                    if (action.Equals(callback))
                     {
                         duplicate = true;
                     }
@@ -89,9 +89,9 @@ namespace Manager.Operations
             // A token with no subscribers is ignored.
             if (pl_dict.ContainsKey(token) == true)
             {
-                // Callbacks run in subscription order; subscribing or unregistering on this token
-                // from inside one changes the list being enumerated and throws.
-                foreach (Action<Object> callback in pl_dict[token])
+                // Callbacks run in subscription order, from a copy of the list, so one may subscribe
+                // or unregister on this token.
+                foreach (Action<Object> callback in pl_dict[token].ToArray())
                     callback(args);
             }
         }

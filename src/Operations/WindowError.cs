@@ -26,8 +26,10 @@ namespace Manager.Operations
         {
             if (WindowOpen == false)
             {
-                // Handlers are added each time WindowOpen is false, including after a hide, so
-                // repeated hide and reopen cycles attach them more than once.
+                // Handlers are added each time WindowOpen is false, including after a hide, so any
+                // pair from an earlier show is removed first.
+                error.Closing -= HideWindow;
+                error.Closed -= CloseWindow;
                 error.Closing += HideWindow;
                 error.Closed += CloseWindow;
                 error.Show();

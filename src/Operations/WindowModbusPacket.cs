@@ -26,7 +26,9 @@ namespace Manager.Operations
             if (WindowOpen == false)
             {
                 // Handlers are added each time WindowOpen is false, which is true after every
-                // hide, so each hide and reopen attaches another pair.
+                // hide, so the pair from an earlier show is removed first.
+                modbus_packet.Closing -= HideWindow;
+                modbus_packet.Closed -= CloseWindow;
                 modbus_packet.Closing += HideWindow;
                 modbus_packet.Closed += CloseWindow;
 

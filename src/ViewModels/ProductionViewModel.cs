@@ -24,8 +24,8 @@ namespace Manager.ViewModels
         private string _db_fw_version;
         public Database ProductionDB { get; set; }
         /// <summary>
-        /// Row key into product_db, set by UpdateDatabase. Until that runs it stays 0, so a save
-        /// writes into row 0.
+        /// Row key into product_db, set by UpdateDatabase. Until that has set the device values a
+        /// save writes nothing.
         /// </summary>
         private int _mui = 0;
         private string _unit_serial_number;
@@ -174,6 +174,11 @@ namespace Manager.ViewModels
         /// </summary>
         private void SaveDatabase()
         {
+            if (_unit_serial_number == null)
+            {
+                MessageBox.Show("No unit to save. Program a unit first.");
+                return;
+            }
             // A fresh reader so that the in-memory copy is left untouched for the comparison.
             Database db_reader = new();
             if(db_reader.Load(Manager.Properties.Settings.Default.productionDB) != 0)
@@ -183,10 +188,10 @@ namespace Manager.ViewModels
             }
             foreach (var item in db_reader.product_db)
             {
-                // Except compares as sets. A row counts as changed only when the file holds a
-                // value missing from the loaded row, so reordered or duplicated values pass. The
+                // Except compares as sets. A row counts as changed when it is new or the file holds
+                // a value missing from the loaded row, so reordered or duplicated values pass. The
                 // row's first value is the one named in the message.
-                if(item.Value.Except(ProductionDB.product_db[item.Key]).Count() != 0)
+                if(!ProductionDB.product_db.ContainsKey(item.Key) || item.Value.Except(ProductionDB.product_db[item.Key]).Count() != 0)
                 {
                     MessageBox.Show(string.Format("Database has changed since last load at MUI {0}. Confirm someone else is not using the database file, and then please refresh the database and try save again.",item.Value[0]));
                     return;
