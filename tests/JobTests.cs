@@ -1,3 +1,4 @@
+using System.Globalization;
 using Manager.Models;
 using Manager.Operations;
 using Manager.Properties;
@@ -8,7 +9,7 @@ namespace Manager.Tests
 {
     /// <summary>
     /// One test a job, through the view models as MainViewModel joins them: one probe shared by
-    /// the tabs, and one view model of each kind, since Mediator keeps one subscription a method.
+    /// the tabs, and one view model of each kind, since Mediator keeps every subscription for the run.
     /// </summary>
     public class JobTests
     {
@@ -73,8 +74,17 @@ namespace Manager.Tests
             Assert.Equal(new byte[] { 0x01, 0x10, 0x04, 0x8B, 0x00, 0x02, 0x04, 0x12, 0x34 }, frame.Take(9));
 
             Home.Password = "";
-            Assert.Throws<FormatException>(() => Home.Button_Login.Execute(null));
+            Home.Button_Login.Execute(null);
+            Home.Password = "12G4";
+            Home.Button_Login.Execute(null);
             Assert.Single(Sim.Sent);
+            Assert.Equal(AccessLevels.ENGINEER, Probe.Access);
+
+            // A code that the probe does not acknowledge gives no level.
+            Probe.ModbusAddr = 0;
+            Home.Password = "5678";
+            Home.Button_Login.Execute(null);
+            Assert.Equal(AccessLevels.USER, Probe.Access);
         }
 
         [Fact]
@@ -168,6 +178,13 @@ namespace Manager.Tests
 
             Assert.Equal(("ft/s", "10%"), (Settings.Default.velocityUnits, Settings.Default.signalQualityRange));
             Assert.Equal("RedrawHistogram", Assert.Single(Sim.Published).Token);
+
+            // A unit stored under another display language is kept when only the range changes.
+            Settings.Default.velocityUnits = "pouces/s";
+            options = new DiagnosticOptionsViewModel();
+            options.SelectedSignalQualityRange = "5%";
+            options.Button_SaveMeasurementOptions.Execute(null);
+            Assert.Equal(("pouces/s", "5%"), (Settings.Default.velocityUnits, Settings.Default.signalQualityRange));
         }
 
         [Fact]
@@ -179,28 +196,53 @@ namespace Manager.Tests
             Sim.Store(40054, (byte)'1', 0, (byte)'2', (byte)'.');
             ProbeSimulator.Connect(Probe);
             Sim.Sent.Clear();
-            // The constructor lists "Resources\Binaries"; the ST path reads "Resources/Binaries".
+            // The constructor lists "Resources\Binaries"; the ST and TI paths read "Resources/Binaries".
             Directory.CreateDirectory("Resources\\Binaries");
-            Directory.CreateDirectory("Resources/Binaries");
-            byte[] image = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
+            Directory.CreateDirectory("Resources/Binaries/Unique");
+            byte[] image = Enumerable.Range(0, 298).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes("Resources/Binaries/TEST01.bin", image);
             var firmware = new FirmwareUpdateViewModel(Probe);
             int refreshes = 0;
             Mediator.Subscribe("FirmwareUpdateViewModelUpdateGUI", _ => Interlocked.Increment(ref refreshes));
+            // The update thread's last step is the second refresh, after ForceDisconnect.
+            void ProgramAndWait()
+            {
+                int expected = Volatile.Read(ref refreshes) + 2;
+                firmware.Button_ProgramDevice.Execute(null);
+                Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref refreshes) == expected, TimeSpan.FromSeconds(10)));
+            }
 
             firmware.Button_ProgramDevice.Execute(null);
             Assert.Empty(Sim.Sent);
             Assert.Equal(MainProbe.State.CONNECTED, Probe.Status);
 
             firmware.SelectedBinary = "TEST01";
-            firmware.Button_ProgramDevice.Execute(null);
-            // The update thread's last step is the second refresh, after ForceDisconnect.
-            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref refreshes) == 2, TimeSpan.FromSeconds(10)));
-            File.Delete("Resources/Binaries/TEST01.bin");
+            ProgramAndWait();
 
             Assert.Equal("ForceDisconnect", Assert.Single(Sim.Published).Token);
             Assert.Equal(new[] { 0, 1, 2 }, Sim.Sent.Select(frame => frame[1] == 0x69 ? frame[2] << 8 | frame[3] : -1));
-            Assert.Equal(image, Sim.Sent.SelectMany(frame => frame.Skip(5).Take(frame[4])));
+            // Padded to 300 bytes, each group of four sent last byte first.
+            byte[] sent = image.Concat(new byte[2]).Chunk(4).SelectMany(group => group.Reverse()).ToArray();
+            Assert.Equal(sent, Sim.Sent.SelectMany(frame => frame.Skip(5).Take(frame[4])));
+
+            // Y hardware, and "1.5" where the decimal separator is a comma, take the TI path: the
+            // second line of the unit's own image.
+            var cases = new[] { ("MSP432P401Y", new byte[] { (byte)'0', (byte)'Y', (byte)'1', (byte)'.' }), ("MSP432P4011", new byte[] { (byte)'5', 0, (byte)'1', (byte)'.' }) };
+            foreach (var (processor, hardware) in cases)
+            {
+                string ti = $"Resources/Binaries/Unique/TEST01 - {processor} - ENCRYPTED_SN00042.txt";
+                File.WriteAllLines(ti, new[] { "image", "0A 0B 0C" });
+                Sim.Store(40054, hardware);
+                ProbeSimulator.Connect(Probe);
+                Sim.Sent.Clear();
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try { ProgramAndWait(); }
+                finally { CultureInfo.CurrentCulture = new CultureInfo("en-GB"); }
+                File.Delete(ti);
+
+                Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C }, Sim.Sent.Single().Skip(5).Take(3));
+            }
+            File.Delete("Resources/Binaries/TEST01.bin");
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace Manager.Tests
     /// <summary>
     /// Stands where CommsViewModel stands on "ModbusCommsTx": builds the frames with the real
     /// ModbusPacketEncoder, answers each from its own register image as the probe would, and hands
-    /// the answer to ParseModbusMessage. Mediator keeps one subscription of a method, so there is
+    /// the answer to ParseModbusMessage. Mediator keeps every subscription for the run, so there is
     /// one instance for the whole run; Attach points it at a test's probe.
     /// </summary>
     internal sealed class ProbeSimulator

@@ -81,12 +81,11 @@ namespace Manager.ViewModels
                 _selected_parity = value;
                 NotifyPropertyChanged("SelectedParity");
 
-                // The stop bit is only picked automatically when the parity text equals one of
-                // these literals. When StopBits is still null (as during construction), the stop
-                // bit is left alone.
+                // The stop bit is picked automatically from the localized parity text. When
+                // StopBits is still null (as during construction), the stop bit is left alone.
                 switch (_selected_parity.Parity)
                 {
-                    case "None":
+                    case string parity when parity == Language.None:
                         if (StopBits != null)
                         {
                             // No parity selects the second entry ("2"), so the frame length stays
@@ -96,8 +95,7 @@ namespace Manager.ViewModels
                             NotifyPropertyChanged("ComboBoxStopBits");
                         }
                         break;
-                    case "Odd":
-                    case "Even":
+                    case string parity when parity == Language.Odd || parity == Language.Even:
                         if (StopBits != null)
                         {
                             // Odd or even parity selects the first entry ("1").
@@ -737,6 +735,8 @@ namespace Manager.ViewModels
                     catch (Exception)
                     {
                         Mediator.Publish("BackAndForthComms", "Parse Modbus Message threw a critical error.");
+                        // Retried like a reply that fails to parse.
+                        continue;
                     }
 
                     Probe.MsgRxd = true;
@@ -749,10 +749,11 @@ namespace Manager.ViewModels
                     break;
                 }
 
-                //if the message wasnt received flag the error
+                //if the message wasnt received flag the error, unless a reply already named one
                 if (!Probe.MsgRxd)
                 {
-                    Probe.ActiveError = MainProbe.ErrorCodes.NO_RESPONSE;
+                    if (Probe.ActiveError == MainProbe.ErrorCodes.NONE)
+                        Probe.ActiveError = MainProbe.ErrorCodes.NO_RESPONSE;
                     Probe.Status = MainProbe.State.CONNECTED;
                     Mediator.Publish("CommsViewModelUpdateGUI", null);
                     return;
@@ -965,10 +966,8 @@ namespace Manager.ViewModels
             {
                 try
                 {
-                    _serialPort.BaseStream.ReadAsync(a_rx_buffer, a_rx_buff_index, bytes_to_rx, cts.Token).Wait();
-                    // The count reported is the number of bytes that were waiting, not a count
-                    // returned by ReadAsync.
-                    num_bytes_read = bytes_to_rx;
+                    // The count is what ReadAsync read, which may be fewer than were waiting.
+                    num_bytes_read = _serialPort.BaseStream.ReadAsync(a_rx_buffer, a_rx_buff_index, bytes_to_rx, cts.Token).Result;
                 }                
                 catch (Exception ex)
                 {

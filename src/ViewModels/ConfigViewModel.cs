@@ -272,13 +272,13 @@ namespace Manager.ViewModels
                 NotifyPropertyChanged("SelectedParity");
                 // Parity also sets the stop bits: none gives two stop bits, and odd or even gives
                 // one. The stop-bit list must be built before parity is first set.
-                if (_selected_parity == "None")
+                if (_selected_parity == Language.None)
                 {
                     SelectedStopBit = StopBits[1];
                     NotifyPropertyChanged("SelectedStopBit");
                     NotifyPropertyChanged("ComboBoxStopBits");
                 }
-                else if ((_selected_parity == "Odd") || (_selected_parity == "Even"))
+                else if ((_selected_parity == Language.Odd) || (_selected_parity == Language.Even))
                 {
                     if (StopBits != null)
                     {
@@ -917,7 +917,7 @@ namespace Manager.ViewModels
                     LogError("Database not selected.");
                     return;
                 }
-                if (SelectedMainstreamUI == null)
+                if (string.IsNullOrEmpty(SelectedMainstreamUI))
                 {
                     LogError("MUI not selected.");
                     return;
@@ -1274,9 +1274,7 @@ namespace Manager.ViewModels
             SelectedMeasurementTimes = "1 " + Language.UoM_Second;
             SelectedMeasurementLimit = Language.HighLimit;
             SelectedMAMSCycleCount = MAMSCycleCount[0];
-            // The literal text matches a NoiseSuppression entry only when Language.Medium equals
-            // it. Otherwise the index lookup fails and that register is skipped.
-            SelectedNoiseSuppression = "Medium";
+            SelectedNoiseSuppression = Language.Medium;
             SelectedSignalQualityCutOff = "10%";
             SelectedFailHoldOffCount = "2";
             DirectionReversal = false;
@@ -1299,7 +1297,7 @@ namespace Manager.ViewModels
             SelectedMeasurementTimes = "1 " + Language.UoM_Second;
             SelectedMeasurementLimit = Language.HighLimit;
             SelectedMAMSCycleCount = MAMSCycleCount[0];
-            SelectedNoiseSuppression = "Medium";
+            SelectedNoiseSuppression = Language.Medium;
             SelectedSignalQualityCutOff = "10%";
             SelectedFailHoldOffCount = "2";
             DirectionReversal = false;

@@ -59,8 +59,8 @@ namespace Manager.ViewModels
             };
 
             // The loop leaves SelectedVelocityUnits null when the stored setting matches none of
-            // the localized unit names. This also happens after the UI language changes the
-            // strings.
+            // the localized unit names, e.g. after the UI language changes the strings; a save
+            // then keeps the stored setting.
             for (int i = 0; i < VelocityUnits.Count; i++)
             {
                 if (Properties.Settings.Default.velocityUnits == VelocityUnits[i])
@@ -74,7 +74,7 @@ namespace Manager.ViewModels
             };
 
             // If the stored range matches no entry, SelectedSignalQualityRange stays null and a
-            // later save writes null back to the setting.
+            // later save keeps the stored setting.
             for (int i = 0; i < SignalQualityRange.Count; i++)
             {
                 if (Properties.Settings.Default.signalQualityRange == SignalQualityRange[i])
@@ -100,8 +100,8 @@ namespace Manager.ViewModels
         /// </summary>
         private void SaveMeasurementOptions()
         {
-            Properties.Settings.Default.velocityUnits = SelectedVelocityUnits;
-            Properties.Settings.Default.signalQualityRange = SelectedSignalQualityRange;
+            Properties.Settings.Default.velocityUnits = SelectedVelocityUnits ?? Properties.Settings.Default.velocityUnits;
+            Properties.Settings.Default.signalQualityRange = SelectedSignalQualityRange ?? Properties.Settings.Default.signalQualityRange;
             Properties.Settings.Default.Save();
             // This message key has to match the one the histogram side subscribes to. It carries
             // no payload.

@@ -48,8 +48,7 @@ namespace Manager.ViewModels
         public ErrorViewModel()
         {
             ErrorLogs = new ObservableCollection<ErrorLog>();
-            // The header row is styled orange and bold here, but ClearErrorLog rebuilds it black
-            // and normal.
+            // The header row is styled orange and bold here and when ClearErrorLog rebuilds it.
             ErrorLogs.Add(new ErrorLog() { Colour = "#f47b2b", FontWeight = "Bold", Source = "Source", Object = "Cause", Error = "Error", });
 
             Mediator.Subscribe("LogError", LogError);
@@ -63,7 +62,7 @@ namespace Manager.ViewModels
         private void ClearErrorLog()
         {
             ErrorLogs.Clear();
-            ErrorLogs.Add(new ErrorLog() { Colour = "Black", FontWeight = "Normal", Source = "Source", Object = "Cause", Error = "Error", });
+            ErrorLogs.Add(new ErrorLog() { Colour = "#f47b2b", FontWeight = "Bold", Source = "Source", Object = "Cause", Error = "Error", });
             Visibility = "Hidden";
         }
 

@@ -230,9 +230,10 @@ namespace Manager.ViewModels
                 return;
             }
 
-            // Hardware versions below 2 go to the TI path, all others to the ST path. The parse
-            // uses the current culture and throws on text that is not a number.
-            if (float.Parse(hwVersion) < 2)
+            // Y hardware (the MSP432P401Y) and versions below 2 go to the TI path, all others to
+            // the ST path. The probe's text has a decimal point in any culture; the parse throws on
+            // text that is not a number.
+            if (hwVersion.Contains("Y") || float.Parse(hwVersion, System.Globalization.CultureInfo.InvariantCulture) < 2)
             {
                 program_ti_processor(serial_number, hwVersion, mui);
                 return;
@@ -409,9 +410,9 @@ namespace Manager.ViewModels
                 _res[i + 3] = _original[i];
             }
 
-            // The payload is the file's bytes as upper-case hex pairs separated by spaces, e.g.
-            // 0x0A, 0xFF gives "0A FF".
-            string binary_str = BitConverter.ToString(data).Replace("-", " ");
+            // The payload is the padded, reversed bytes as upper-case hex pairs separated by
+            // spaces, e.g. 0x0A, 0xFF gives "0A FF".
+            string binary_str = BitConverter.ToString(_res).Replace("-", " ");
 
             Trace.WriteLine("binary_str: " + binary_str);
 

@@ -252,8 +252,8 @@ namespace Manager.ViewModels
 
         #endregion
         /// <summary>
-        /// This starts empty so a login attempt never reads null, but the empty string still fails
-        /// the hex parse.
+        /// This starts empty so a login attempt never reads null; the empty string is no code and
+        /// sends nothing.
         /// </summary>
         private string _password = "";
 
@@ -284,19 +284,21 @@ namespace Manager.ViewModels
         {
             // The password text is read as hexadecimal, so "1234" becomes 0x1234 (4660), and
             // BitConverter turns it into four bytes in the machine's byte order. Text that is
-            // empty or not hex makes int.Parse throw before anything is sent.
-            var write_value = BitConverter.GetBytes(int.Parse(Password, System.Globalization.NumberStyles.HexNumber));
+            // empty or not hex is no code, and nothing is sent.
+            if (!int.TryParse(Password, System.Globalization.NumberStyles.HexNumber, null, out int code))
+                return;
+            var write_value = BitConverter.GetBytes(code);
             var send_data = new Dictionary<string, Object>()
             {
                 { "ControlChar", MainProbe.ModbusControlChars.WRITE_HOLDING_REGISTER },
                 { "Register", _probe.ModbusMemory.GetModbusRegisterInfo("Access_Code") },
                 { "Payload", write_value }
             };
-            // The code is published to the probe before the local level is chosen. The level set
-            // below comes only from comparing the text, not from any reply from the probe.
+            // The code is published to the probe before the local level is chosen. A code the
+            // probe did not acknowledge leaves the user level.
             Mediator.Publish("ModbusCommsTx", send_data);
                 
-            if (this.Password == "0000")
+            if (!_probe.MsgRxd || this.Password == "0000")
             {
                 this.Probe.Access = AccessLevels.USER;
             }

@@ -113,7 +113,8 @@ namespace Manager.ViewModels
             for (int i = 0; i < this.VelocityUnits.Count; i++)
             {
                 // This compares the localized text with the saved value. A value saved under
-                // another display language will not match, and the selection then stays null.
+                // another display language will not match, the selection then stays null and a
+                // save keeps the saved value.
                 if (Properties.Settings.Default.velocityUnits == this.VelocityUnits[i])
                 {
                     this.SelectedVelocityUnits = this.VelocityUnits[i];
@@ -166,7 +167,7 @@ namespace Manager.ViewModels
             Properties.Settings.Default.voltageVisible = this.VoltageVisible;
             // Stores the displayed text, which the constructor later matches against the localized
             // list.
-            Properties.Settings.Default.velocityUnits = this.SelectedVelocityUnits;
+            Properties.Settings.Default.velocityUnits = this.SelectedVelocityUnits ?? Properties.Settings.Default.velocityUnits;
 
             // Index 0 is Celsius. Any other index, including -1 when nothing is selected, is
             // stored as Fahrenheit.

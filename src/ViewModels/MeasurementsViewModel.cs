@@ -43,7 +43,7 @@ namespace Manager.ViewModels
         public PlotModel PlotModel  { get { return _plot_model;  } set { _plot_model = value;    NotifyPropertyChanged("PlotModel"); } }
         public MainProbe Probe      { get { return _probe;  } set { _probe = value;    NotifyPropertyChanged("Probe"); } }
         public bool IsEnabled       { get { if (Probe.Status == MainProbe.State.CONNECTED) { return true; } else { return false; }; } }
-        public int SelectedTab      { get { return _selectedTab; } set { _selectedTab = value; NotifyPropertyChanged("Selected"); } }
+        public int SelectedTab      { get { return _selectedTab; } set { _selectedTab = value; NotifyPropertyChanged("SelectedTab"); } }
         public string VelocityReading { get { return _velocity_reading; } set { _velocity_reading = value; NotifyPropertyChanged("VelocityReading"); } }
         public Brush VelocityColour { get { return _velocity_colour; } set { _velocity_colour = value; NotifyPropertyChanged("VelocityColour"); } }
         public string SignalQualityReading { get { return _signal_quality_reading; } set { _signal_quality_reading = value; NotifyPropertyChanged("SignalQualityReading"); } }
@@ -267,6 +267,9 @@ namespace Manager.ViewModels
             // 1 both mean 15 s.
             var measurement_intervals = new List<int> { 15, 15, 30, 60, 120, 300, 600, 900, 1200, 1800, 3600 };
             dynamic measurement_time = _probe.ModbusMemory.GetModbusRegisterValue("Measurement_Time");
+            // Values not read from the probe yet give no starting point.
+            if (measurement_interval == null || measurement_time == null)
+                return;
 
             // Starts the counter this far along so the next poll comes after Measurement_Time more
             // ticks. For example, index 3 (60 s) with a time of 10 gives 50, so the poll fires 10
@@ -341,9 +344,10 @@ namespace Manager.ViewModels
                 Mediator.Publish("ModbusCommsTx", tx);
 
                 // Stops the whole poll at the first register that gets no reply, so later series
-                // get no point for this tick.
+                // get no point for this tick; the probe is CONNECTED again for the next one.
                 if (!_probe.MsgRxd)
                 {
+                    _probe.Status = MainProbe.State.CONNECTED;
                     Dictionary<string, string> args_2 = new Dictionary<string, string>
                     {
                         {"Source", "CommsToolbar" },
@@ -372,6 +376,9 @@ namespace Manager.ViewModels
             for (int i = 0; i < _chartdata.Count; i++)
             {
                 ChartData x = _chartdata[i];
+                // A series that got no value this tick keeps its chart as it was.
+                if (x.cs.Datetimes.Count == 0 || x.cs.Datetimes[x.cs.Datetimes.Count - 1] != DateTimeAxis.ToDouble(datetime))
+                    continue;
 
                 for (int j = 0; j < PlotModel.Series.Count; j++)
                 {
@@ -423,11 +430,14 @@ namespace Manager.ViewModels
             Mediator.Publish("FirmwareUpdateViewModelUpdateGUI", null);
 
             // Update chart axis
-            PlotModel.Axes[0].Minimum = _chartdata[0].cs.Datetimes[0];
-            PlotModel.Axes[0].Maximum = _chartdata[0].cs.Datetimes[_chartdata[0].cs.Datetimes.Count - 1];
+            if (_chartdata[0].cs.Datetimes.Count > 0)
+            {
+                PlotModel.Axes[0].Minimum = _chartdata[0].cs.Datetimes[0];
+                PlotModel.Axes[0].Maximum = _chartdata[0].cs.Datetimes[_chartdata[0].cs.Datetimes.Count - 1];
+            }
 
             // Redraw the plot model
-            Dispatcher.CurrentDispatcher.Invoke(delegate
+            Application.Current.Dispatcher.Invoke(delegate
             {
                 PlotModel.InvalidatePlot(true);
                 _xValue++;
@@ -775,7 +785,7 @@ namespace Manager.ViewModels
                 {
                     
                     double major_step = ch.Max < ch.Min ? Math.Abs(ch.Min - ch.Max) : Math.Abs(ch.Max - ch.Min);
-                    double minor_step = ch.Max < ch.Min ? Math.Abs(ch.Min - ch.Max) : Math.Abs(ch.Max - ch.Min) / 5.0;
+                    double minor_step = (ch.Max < ch.Min ? Math.Abs(ch.Min - ch.Max) : Math.Abs(ch.Max - ch.Min)) / 5.0;
 
                     // A zero range would give a zero step, so the step falls back to the axis
                     // maximum.
@@ -943,7 +953,7 @@ namespace Manager.ViewModels
             // Redraw Chart
             PlotModel = CreatePlotModel();
 
-            Dispatcher.CurrentDispatcher.Invoke(delegate
+            Application.Current.Dispatcher.Invoke(delegate
             {
                 PlotModel.InvalidatePlot(true);
             });
@@ -973,7 +983,7 @@ namespace Manager.ViewModels
 
                 PlotModel = CreatePlotModel();
 
-                Dispatcher.CurrentDispatcher.Invoke(delegate
+                Application.Current.Dispatcher.Invoke(delegate
                 {
                     PlotModel.InvalidatePlot(true);
                 });
