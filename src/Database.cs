@@ -173,7 +173,7 @@ namespace Manager
 
             while (!a_csv_parser.EndOfData)
             {
-                object[] objects = new object[17];
+                object[] objects = new object[HEADERS.Count];
                 int index = 0;
                 string[] temp = a_csv_parser.ReadFields()!;
                 // A row with fewer fields than the header fails the load like a bad value.
