@@ -1,9 +1,4 @@
-using Manager.Views;
-using Manager.Resources.Languages;
-using System.IO.Ports;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
 
 namespace Manager
 {

@@ -1,4 +1,3 @@
-using Manager.ViewModels;
 
 namespace Manager.Operations
 {

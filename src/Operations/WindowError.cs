@@ -1,6 +1,4 @@
-using Manager.Models;
 using Manager.ViewModels;
-using Manager.Properties;
 using System;
 using System.ComponentModel;
 

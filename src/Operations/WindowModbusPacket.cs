@@ -1,5 +1,3 @@
-using Manager.Models;
-using Manager.Properties;
 using Manager.ViewModels;
 using System;
 using System.ComponentModel;

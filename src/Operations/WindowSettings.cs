@@ -1,11 +1,5 @@
 using Manager.ViewModels;
-using Manager.Views;
-using Manager.Properties;
-using OxyPlot;
-using OxyPlot.Axes;
-using OxyPlot.Series;
 using System;
-using Button = System.Windows.Controls.Button;
 
 namespace Manager.Operations
 {

@@ -6,19 +6,12 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Diagnostics;
-using System.Reflection.PortableExecutable;
-using System.Windows.Controls;
 using Microsoft.Win32;
 using Manager.Properties;
-using System.Windows.Controls.Primitives;
 using CommunityToolkit.Mvvm.Input;
 using Manager.Operations;
 using System.Linq;
 using Manager.Resources.Languages;
-using System.Windows.Documents;
-using System.Xml.Serialization;
-using System.Transactions;
-using Microsoft.Win32.SafeHandles;
 
 namespace Manager.ViewModels
 {

@@ -6,7 +6,6 @@ using Manager.Models;
 using Manager.Resources.Languages;
 using System.Diagnostics;
 using Manager.Operations;
-using System.Globalization;
 
 
 namespace Manager.ViewModels

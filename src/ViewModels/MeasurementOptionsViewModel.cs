@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
-using OxyPlot.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Resources;
-using System.Windows;
 using System.Windows.Input;
 
 namespace Manager.ViewModels

@@ -3,17 +3,13 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using System;
-using System.Timers;
 using System.Windows;
-using Manager.Properties;
 using System.Linq;
 using System.Windows.Media;
-using System.Windows.Threading;
 using System.Windows.Input;
 using Manager.Operations;
 using Manager.Models;
 using CommunityToolkit.Mvvm.Input;
-using System.Dynamic;
 using Manager.Resources.Languages;
 
 namespace Manager.ViewModels

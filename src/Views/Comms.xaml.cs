@@ -1,5 +1,3 @@
-using Manager.Resources.Languages;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace Manager.Views
