@@ -53,14 +53,6 @@ namespace Manager.Models
             set => _msg_rxd = value;
         }
 
-        // Constructor
-        public MainProbe()
-        {
-            // The new memory goes into a local and is dropped, so the ModbusMemory field keeps its
-            // initial value.
-            ModbusMemory mm = new ModbusMemory();
-        }
-
         public void Reset()
         {
             // A fresh register memory, so no value read from the last probe is shown for the next.

@@ -75,7 +75,6 @@ namespace Manager.Models
 
                     for (int i = 0; i < a_payload.Length; i++)
                     {
-                        a_payload[i] = (byte)(a_payload[i] & 0xFFFF);
                         // Each byte becomes two uppercase hex digits, e.g. 0x0A gives "0A".
                         Value += $"{(a_payload[i] & 0xFF):X}".PadLeft(2, '0');
                     }

@@ -30,8 +30,6 @@ namespace Manager.Operations
                 modbus_packet.Closing += HideWindow;
                 modbus_packet.Closed += CloseWindow;
 
-                var vm = (ModbusPacketViewModel)modbus_packet.DataContext;
-
                 // Show modbus packet window
                 modbus_packet.Show();
                 WindowOpen = true;
@@ -64,7 +62,6 @@ namespace Manager.Operations
         public void HideWindow(object sender, CancelEventArgs e)
         {
             WindowOpen = false; // This is temporary, since the function will only being called on Closing. In the Hiding case, we do not into this function
-            var vm = (ModbusPacketViewModel)modbus_packet.DataContext;
 
             e.Cancel = true;    // This prevents us from destroying the modbus packet window, which is what we want to do
             modbus_packet.Hide();

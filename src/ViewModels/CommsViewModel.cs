@@ -492,7 +492,7 @@ namespace Manager.ViewModels
                 _probe.ModbusAddr = _selected_modbus_addr;
                 // GetModbusFiles blocks on serial I/O, so it runs off the UI thread. It returns
                 // false as soon as any register block fails.
-                connected = await Task.Run(() => connected = GetModbusFiles());
+                connected = await Task.Run(GetModbusFiles);
 
                 //if 0x0000 not rx'ed
                 if (!connected)
@@ -636,7 +636,7 @@ namespace Manager.ViewModels
                         // Compared by reference against the register object from ModbusMemory. The
                         // dictionary must carry that same instance for the reply read to be
                         // skipped.
-                        if (dictionary["Register"] == (object)reboot_register)
+                        if (dictionary["Register"] == reboot_register)
                         {
                             _serialPort.Close();
                             Probe.Status = MainProbe.State.CONNECTED;

@@ -110,31 +110,31 @@ namespace Manager.ViewModels
             switch (Properties.Settings.Default.velocityUnits)
             {
                 case "mm/s":
-                    strVelocity = ("Velocity_mms");
+                    strVelocity = "Velocity_mms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.#}";
                     break;
                 case "cm/s":
-                    strVelocity = ("Velocity_cms");
+                    strVelocity = "Velocity_cms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.##}";
                     break;
                 case "m/s":
-                    strVelocity = ("Velocity_Ms");
+                    strVelocity = "Velocity_Ms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.###}";
                     break;
                 case "in/s":
-                    strVelocity = ("Velocity_ins");
+                    strVelocity = "Velocity_ins";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.##}";
                     break;
                 case "ft/s":
-                    strVelocity = ("Velocity_fts");
+                    strVelocity = "Velocity_fts";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.###}";
                     break;
                 case "ft/m":
-                    strVelocity = ("Velocity_ftm");
+                    strVelocity = "Velocity_ftm";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.#}";
                     break;
                 default:
-                    strVelocity = ("Velocity_mms");
+                    strVelocity = "Velocity_mms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.#}";
                     break;
             }
@@ -386,8 +386,7 @@ namespace Manager.ViewModels
                     }
                 }
 
-                ChartInfo chartinfo = new ChartInfo();
-                chartinfo = GetTraceInfo(x.cs.Key, x.cs.UoM, x.cs.Points[x.cs.Points.Count - 1], x.cs.Points.Min(), x.cs.Points.Max());
+                ChartInfo chartinfo = GetTraceInfo(x.cs.Key, x.cs.UoM, x.cs.Points[x.cs.Points.Count - 1], x.cs.Points.Min(), x.cs.Points.Max());
 
                 x.legend = chartinfo.Name;
                 // ChartData is a struct, so the changed legend has to be written back into the
@@ -629,31 +628,31 @@ namespace Manager.ViewModels
             switch (Properties.Settings.Default.velocityUnits)
             {
                 case "mm/s":
-                    strVelocity = ("Velocity_mms");
+                    strVelocity = "Velocity_mms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.#}";
                     break;
                 case "cm/s":
-                    strVelocity = ("Velocity_cms");
+                    strVelocity = "Velocity_cms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.##}";
                     break;
                 case "m/s":
-                    strVelocity = ("Velocity_Ms");
+                    strVelocity = "Velocity_Ms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.###}";
                     break;
                 case "in/s":
-                    strVelocity = ("Velocity_ins");
+                    strVelocity = "Velocity_ins";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.##}";
                     break;
                 case "ft/s":
-                    strVelocity = ("Velocity_fts");
+                    strVelocity = "Velocity_fts";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.###}";
                     break;
                 case "ft/m":
-                    strVelocity = ("Velocity_ftm");
+                    strVelocity = "Velocity_ftm";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.#}";
                     break;
                 default:
-                    strVelocity = ("Velocity_mms");
+                    strVelocity = "Velocity_mms";
                     strVelocityFormat = "{1}: {2}\n{3}: {4:0.#}";
                     break;
 
@@ -711,7 +710,7 @@ namespace Manager.ViewModels
                 // The chart heights plus the gaps fill the full height. With 4 charts, each chart
                 // is (1 - 0.09) / 4 = 0.2275 high, with 0.03 gaps: 4 × 0.2275 + 3 × 0.03 = 1.
                 height_factor = (1.0 - (0.03 * (cnt - 1))) / cnt;
-                height_gap = (0.03);
+                height_gap = 0.03;
             }
             else
             {
@@ -734,8 +733,8 @@ namespace Manager.ViewModels
             }
             else
             {
-                start = (DateTimeAxis.ToDouble(DateTime.Now.AddSeconds(-10)));
-                end = (DateTimeAxis.ToDouble(DateTime.Now.AddSeconds(0)));
+                start = DateTimeAxis.ToDouble(DateTime.Now.AddSeconds(-10));
+                end = DateTimeAxis.ToDouble(DateTime.Now.AddSeconds(0));
             }
             myPlotModel.Axes.Add(new DateTimeAxis
             {
@@ -759,7 +758,6 @@ namespace Manager.ViewModels
             {
                 ChartData x = _chartdata[i];
                 ChartInfo ch;
-                ch = new ChartInfo();
 
                 bool is_Interaction_Enabled = true;
 
