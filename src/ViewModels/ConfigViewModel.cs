@@ -547,9 +547,9 @@ namespace Manager.ViewModels
                     // A database row is keyed by the decimal MUI. Column 2 holds the serial, 3 the
                     // manufacture date and 4 the PCB version. A non-numeric MUI throws here.
                     dynamic _object = ProductionDB.product_db[int.Parse(_selected_mainstream_ui)];
-                    MfrDate = _object[3].ToString("dd/MM/yyyy");
-                    PCBVersion = _object[4].ToString();
-                    MfrSerialNumber = _object[2].ToString();
+                    MfrDate = _object[(int)Database.Index.MFR_DATE].ToString("dd/MM/yyyy");
+                    PCBVersion = _object[(int)Database.Index.HW_REV].ToString();
+                    MfrSerialNumber = _object[(int)Database.Index.MFR_SERIAL_NO].ToString();
                     BuildDate = "";
                     FWVersion = "";
                     DeviceSerialNumber = "";
@@ -719,7 +719,7 @@ namespace Manager.ViewModels
                     {
                         // Column 14 of a database row is a process flag. Rows flagged -1 or 1 are
                         // left out, so they cannot be selected for programming.
-                        var _process = ProductionDB.product_db[item][14];
+                        var _process = ProductionDB.product_db[item][(int)Database.Index.UPDATE_HISTORY];
                         if ((_process == -1) || (_process == 1))
                         {
                             continue;
@@ -903,7 +903,7 @@ namespace Manager.ViewModels
             }
             // Checks run in order: database, then MUI, then locale, then the record window. Each
             // failure logs the error and returns before the status changes.
-            if ((SelectedTab == 3) && (Process.GetCurrentProcess().ProcessName == "Manager"))
+            if ((SelectedTab == PRODUCTION_TAB) && (Process.GetCurrentProcess().ProcessName == "Manager"))
             {
                 if(ProductionDB == null)
                 {
@@ -967,7 +967,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString()));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Stop_Bits":
                         _index = GetParameterIndex(StopBits, SelectedStopBit);
@@ -978,7 +978,7 @@ namespace Manager.ViewModels
                         // Stop bits are stored as the count: index 0 becomes 1 and index 1 becomes
                         // 2.
                         ++_index;
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString()));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Data_Bits":
                         _index = GetParameterIndex(DataBits, SelectedDataBits);
@@ -989,7 +989,7 @@ namespace Manager.ViewModels
                         // Data bits are stored as the count, so the only entry, index 0, becomes
                         // 8.
                         _index += 8;
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString()));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Parity":
                         _index = GetParameterIndex(Parity, SelectedParity);
@@ -997,7 +997,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString()));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Modbus_Server_Address":
                         // The address is stored as the number itself, not as a list position.
@@ -1006,7 +1006,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString()));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Measurement_Time":
                         _index = (GetParameterIndex(MeasurementTimes, SelectedMeasurementTimes));
@@ -1032,9 +1032,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        // Parsing the index text as hex gives back the same number for indices 0
-                        // to 9, and every list using this holds fewer than 10 entries.
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "MAMS_Velocity":
                         _index = (GetParameterIndex(MAMSCycleCount, SelectedMAMSCycleCount));
@@ -1042,7 +1040,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Velocity_Direction_Reversal":
                         if (DirectionReversal == true)
@@ -1051,7 +1049,7 @@ namespace Manager.ViewModels
                         }
                         else
                             _index = 0;
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Histogram_Averaging":
                         if (HistogramAveraging == true)
@@ -1060,7 +1058,7 @@ namespace Manager.ViewModels
                         }
                         else
                             _index = 0;
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Velocity_Signal_Quality_To_Fail":
                         _index = (GetParameterIndex(SignalQualityCutOff, SelectedSignalQualityCutOff));
@@ -1068,7 +1066,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Velocity_Fail_Holdoff_Count":
                         _index = (GetParameterIndex(FailHoldOffCount, SelectedFailHoldOffCount));
@@ -1076,7 +1074,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Bi_Directional_Velocity":
                         if (BidirectionVelocity == true)
@@ -1085,30 +1083,30 @@ namespace Manager.ViewModels
                         }
                         else
                             _index = 0;
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Mainstream_Unique_Identifier":
                         // The MUI text is parsed as hex, so "123" is written as 0x123 (291). The
                         // database key and the value on the probe are therefore different numbers.
-                        _payload = BitConverter.GetBytes(int.Parse(SelectedMainstreamUI.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(int.Parse(SelectedMainstreamUI, System.Globalization.NumberStyles.HexNumber));
                         break;
                     case "Hardware_Serial_Number":
                         // Column 2 of the database row is the hardware serial, padded to 32 bytes
                         // like the names.
-                        _payload = (byte[])Encoding.ASCII.GetBytes(_config[2].ToString());
+                        _payload = Encoding.ASCII.GetBytes(_config[(int)Database.Index.MFR_SERIAL_NO].ToString());
                         Array.Resize(ref _payload, 32);
                         break;
                     case "Hardware_Manufacture_Date":
                         _register = _probe.ModbusMemory.GetModbusRegisterInfo("Hardware_Manufacture_Date");
                         // Column 3 holds the manufacture date and column 4 the PCB version. The
                         // register's own encoder formats them to its datatype.
-                        _register.Value = _config[3];
+                        _register.Value = _config[(int)Database.Index.MFR_DATE];
                         _register.EncodeDatatype();
                         _payload = _register.ValueBuff;
                         break;
                     case "Hardware_Version":
                         _register = _probe.ModbusMemory.GetModbusRegisterInfo("Hardware_Version");
-                        _register.Value = _config[4].ToString();
+                        _register.Value = _config[(int)Database.Index.HW_REV].ToString();
                         _register.EncodeDatatype();
                         _payload = _register.ValueBuff;
                         break;
@@ -1119,7 +1117,7 @@ namespace Manager.ViewModels
                         }
                         else
                             _index = 0;
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                     case "Serial_Number":
                         if (IntrinsicSafetyStatus == true)
@@ -1147,7 +1145,7 @@ namespace Manager.ViewModels
                         {
                             continue;
                         }
-                        _payload = BitConverter.GetBytes(int.Parse(_index.ToString(), System.Globalization.NumberStyles.HexNumber));
+                        _payload = BitConverter.GetBytes(_index);
                         break;
                 }
                 Trace.WriteLine($"{configuration} - {_payload}");
@@ -1297,7 +1295,7 @@ namespace Manager.ViewModels
             BidirectionVelocity = true;
             HistogramAveraging = false;
             await Save();
-            SelectedTab = 1;
+            SelectedTab = MODBUS_TAB;
             SelectedBaudRate = "19200";
             SelectedStopBit = "1";
             SelectedParity = Language.Even;
@@ -1305,7 +1303,7 @@ namespace Manager.ViewModels
             SelectedModbusAddress = "1";
             await Save();
             // The view is left on the production tab after the defaults are applied.
-            SelectedTab = 3;
+            SelectedTab = PRODUCTION_TAB;
         }
         public void ConfigViewModelUpdateGUI(object arg)
         {
@@ -1330,7 +1328,7 @@ namespace Manager.ViewModels
                         switch (configuration)
                         {
                             case "Measurement_Time":
-                                if (((int)_val > 0) && ((int)_val <= 10))
+                                if ((_val > 0) && (_val <= 10))
                                 {
                                     // The stored time is 1 to 10 seconds, so it is shifted back by
                                     // one to get the index. Values outside that range leave the
@@ -1486,17 +1484,11 @@ namespace Manager.ViewModels
         /// </summary>
         private int GetParameterIndex(ObservableCollection<string> a_list, string a_selected_item)
         {
-            byte[] _value = BitConverter.GetBytes(short.Parse("0",
-            System.Globalization.NumberStyles.HexNumber));
             for (int i = 0; i < a_list.Count; ++i)
             {
                 if (a_list[i] == a_selected_item)
                 {
-                    _value = BitConverter.GetBytes(short.Parse(i.ToString(),
-                    System.Globalization.NumberStyles.HexNumber));
-                    {
-                        return i;
-                    }
+                    return i;
                 }
             }
             return -1;
@@ -1533,7 +1525,7 @@ namespace Manager.ViewModels
                 AvailableMUIs = new ObservableCollection<string>();
                 foreach (int item in ProductionDB.product_db.Keys)
                 {
-                    var _process = ProductionDB.product_db[item][14];
+                    var _process = ProductionDB.product_db[item][(int)Database.Index.UPDATE_HISTORY];
                     if ((_process == -1) || (_process == 1))
                     {
                         continue;

@@ -274,7 +274,7 @@ namespace Manager.ViewModels
             // therefore changed only on the UI thread.
             Application.Current.Dispatcher.Invoke(() =>
             {
-                FWUpdateLog.Add(new FWUpdateLog { Text = (string)a_msg, Colour = _col, FontWeight = _weight });
+                FWUpdateLog.Add(new FWUpdateLog { Text = msg, Colour = _col, FontWeight = _weight });
             });
         }
 
@@ -299,7 +299,7 @@ namespace Manager.ViewModels
 
             // Units with a MUI up to 131, or from 10000 to 10020 inclusive, get a per-unit image
             // whose name ends in their trimmed serial number. All others share the DEFAULT image.
-            if (_mui <= 131 || (_mui >= 10000 && _mui <= (10000 + 20)))
+            if (_mui <= _unique_encrypted_devices || (_mui >= 10000 && _mui <= (10000 + 20)))
             {
                 _path_file = "Resources/Binaries/Unique/" + SelectedBinary + " - " + _processor + $" - ENCRYPTED_{Probe.ModbusMemory.GetModbusRegisterValue("Serial_Number").Trim()}.txt";
             }
