@@ -36,7 +36,7 @@ namespace Manager.Models
     }
 
     /// <summary>
-    /// Number holds the port name as text, such as "COM3", alongside a numeric Id.
+    /// Name holds the port name as text, such as "COM3", alongside a numeric Id.
     /// </summary>
     public class ComPort
     {
@@ -47,7 +47,7 @@ namespace Manager.Models
             get => _id;
             set => _id = value;
         }
-        public string Number
+        public string Name
         {
             get => _name;
             set => _name = value;

@@ -10,7 +10,7 @@ namespace Manager.Models
     {
         // Private fields
         private int _modbus_addr;
-        private State _connected;
+        private State _status;
         private bool _msg_rxd;
 
         public ErrorCodes ActiveError;
@@ -43,8 +43,8 @@ namespace Manager.Models
         }
         public State Status
         {
-            get => _connected;
-            set => _connected = value;
+            get => _status;
+            set => _status = value;
         }
 
         public bool MsgRxd

@@ -10,16 +10,16 @@ namespace Manager.Operations
     /// </summary>
     public static class Mediator
     {
-        static IDictionary<string, List<Action<Object>>> pl_dict = new Dictionary<string, List<Action<object>>>();
+        static IDictionary<string, List<Action<Object>>> action_dict = new Dictionary<string, List<Action<object>>>();
         static IDictionary<string, List<Task<Object>>> task_dict = new Dictionary<string, List<Task<object>>>();
 
         public static void Subscribe(string token, Action<Object> callback)
         {
-            if (pl_dict.ContainsKey(token) == false)
+            if (action_dict.ContainsKey(token) == false)
             {
                 var actionList = new List<Action<Object>>();
                 actionList.Add(callback);
-                pl_dict.Add(token, actionList);
+                action_dict.Add(token, actionList);
             }
             else
             {
@@ -28,7 +28,7 @@ namespace Manager.Operations
 
                 // A duplicate is the same method on the same instance, so the same method on a
                 // second instance is added.
-                foreach (Action<Object> action in pl_dict[token])
+                foreach (Action<Object> action in action_dict[token])
                 {
                     if (action.Equals(callback))
                     {
@@ -38,7 +38,7 @@ namespace Manager.Operations
 
                 if (!duplicate)
                 {
-                    pl_dict[token].Add(callback);
+                    action_dict[token].Add(callback);
                 }
             }
 
@@ -76,22 +76,22 @@ namespace Manager.Operations
 
         public static void Unregister(string token, Action<Object> callback)
         {
-            if (pl_dict.ContainsKey(token) == true)
+            if (action_dict.ContainsKey(token) == true)
             {
                 // Removal matches target and method, so only the exact registered delegate is
                 // dropped.
-                pl_dict[token].Remove(callback);
+                action_dict[token].Remove(callback);
             }
         }
 
         public static void Publish(string token, object args)
         {
             // A token with no subscribers is ignored.
-            if (pl_dict.ContainsKey(token) == true)
+            if (action_dict.ContainsKey(token) == true)
             {
                 // Callbacks run in subscription order, from a copy of the list, so one may subscribe
                 // or unregister on this token.
-                foreach (Action<Object> callback in pl_dict[token].ToArray())
+                foreach (Action<Object> callback in action_dict[token].ToArray())
                     callback(args);
             }
         }

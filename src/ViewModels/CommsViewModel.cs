@@ -414,7 +414,7 @@ namespace Manager.ViewModels
 
             for (int i = 0; i < port_names.Length; i++)
             {
-                ComPorts.Add(new ComPort { Id = i, Number = port_names[i] });
+                ComPorts.Add(new ComPort { Id = i, Name = port_names[i] });
                 Trace.WriteLine("Add com port " + port_names[i]);
 
                 if (port_names[i] == Properties.Settings.Default.comPort)
@@ -454,7 +454,7 @@ namespace Manager.ViewModels
                 NotifyPropertyChanged("IsEnabled");
                 connected = false;
 
-                _probe.ComPort = _selected_com_port.Number;
+                _probe.ComPort = _selected_com_port.Name;
                 // Baud and data bit strings come from the fixed option lists, so they always parse
                 // to integers.
                 _probe.BaudRate = System.Int32.Parse(_selected_baud_rate.Baud);
@@ -509,7 +509,7 @@ namespace Manager.ViewModels
                     ConnectDisconnect = Language.Disconnect;
                     NotifyPropertyChanged("IsEnabled");
 
-                    Settings.Default.comPort = SelectedComPort.Number;
+                    Settings.Default.comPort = SelectedComPort.Name;
                     try
                     {
                         Settings.Default.baudRate = Int32.Parse(SelectedBaudRate.Baud);

@@ -94,7 +94,7 @@ namespace Manager.ViewModels
         /// Ticks every 1000 ms, so _interval_timer counts seconds. Elapsed runs on a thread-pool
         /// thread, not the UI thread.
         /// </summary>
-        private System.Timers.Timer dispatcherTimer = new System.Timers.Timer();
+        private System.Timers.Timer measurementTimer = new System.Timers.Timer();
 
         private WindowMeasurementOptions windowMeasurementOptions = new WindowMeasurementOptions();
 
@@ -231,9 +231,9 @@ namespace Manager.ViewModels
 
             PlotModel = CreatePlotModel();
 
-            dispatcherTimer.Elapsed += dispatcherTimer_Tick;
-            dispatcherTimer.Interval = 1000;
-            dispatcherTimer.Start();
+            measurementTimer.Elapsed += MeasurementTimer_Elapsed;
+            measurementTimer.Interval = 1000;
+            measurementTimer.Start();
         }
 
         private bool ButtonIsEnabled()
@@ -290,7 +290,7 @@ namespace Manager.ViewModels
         /// Runs once a second, but only reads the probe when the counter reaches the probe's
         /// interval.
         /// </summary>
-        private void dispatcherTimer_Tick(object sender, EventArgs e)
+        private void MeasurementTimer_Elapsed(object sender, EventArgs e)
         {
             // Return if the probe isn't connected
             if (_probe.Status != MainProbe.State.CONNECTED)
