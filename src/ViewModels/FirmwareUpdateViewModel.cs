@@ -151,11 +151,11 @@ namespace Manager.ViewModels
 
             // The path is relative, so it resolves against the current working directory. A
             // missing folder makes GetFiles throw and the view model is not created.
-            var directory = Directory.GetFiles("Resources\\Binaries");
+            var files = Directory.GetFiles("Resources\\Binaries");
 
             FirmwareBinaries = new List<string>();
 
-            foreach (var element in directory)
+            foreach (var element in files)
             {
                 var split = element.Split("\\");
                 // Only entries with at least three backslash-separated parts are read, so the file
