@@ -779,7 +779,7 @@ namespace Manager.ViewModels
                 {
                     
                     double major_step = ch.Max < ch.Min ? Math.Abs(ch.Min - ch.Max) : Math.Abs(ch.Max - ch.Min);
-                    double minor_step = (ch.Max < ch.Min ? Math.Abs(ch.Min - ch.Max) : Math.Abs(ch.Max - ch.Min)) / 5.0;
+                    double minor_step = major_step / 5.0;
 
                     // A zero range would give a zero step, so the step falls back to the axis
                     // maximum.
