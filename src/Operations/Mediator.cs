@@ -48,9 +48,9 @@ namespace Manager.Operations
         {
             if (task_dict.ContainsKey(token) == false)
             {
-                var actionList = new List<Task<Object>>();
-                actionList.Add(callback);
-                task_dict.Add(token, actionList);
+                var taskList = new List<Task<Object>>();
+                taskList.Add(callback);
+                task_dict.Add(token, taskList);
             }
             else
             {
