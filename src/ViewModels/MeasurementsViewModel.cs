@@ -344,13 +344,13 @@ namespace Manager.ViewModels
                 if (!_probe.MsgRxd)
                 {
                     _probe.Status = MainProbe.State.CONNECTED;
-                    Dictionary<string, string> args_2 = new Dictionary<string, string>
+                    Dictionary<string, string> args = new Dictionary<string, string>
                     {
                         {"Source", "CommsToolbar" },
                         { "Object", "Probe" },
                         { "Error", _probe.ActiveError.ToString() }
                     };
-                    Mediator.Publish("LogError", args_2);
+                    Mediator.Publish("LogError", args);
 
                     return;
                 }
