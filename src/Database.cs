@@ -175,16 +175,16 @@ namespace Manager
             {
                 object[] objects = new object[HEADERS.Count];
                 int index = 0;
-                string[] temp = a_csv_parser.ReadFields()!;
+                string[] fields = a_csv_parser.ReadFields()!;
                 // A row with fewer fields than the header fails the load like a bad value.
-                if (temp.Length < HEADERS.Count) { product_db.Clear(); return false; }
+                if (fields.Length < HEADERS.Count) { product_db.Clear(); return false; }
 
                 // attempt to convert all values from string to the expected type stored in HEADERS
                 foreach (var item in HEADERS)
                 {
                     // Blanks are skipped only in NULL columns. A blank NOT_NULL Int or Float field
                     // fails the whole load; a blank NOT_NULL String is stored as "".
-                    if ((temp[index] == "" && (NULLABLE)item.Value[1] == NULLABLE.NULL) == true)
+                    if ((fields[index] == "" && (NULLABLE)item.Value[1] == NULLABLE.NULL) == true)
                     {
                         index++;
                         continue;
@@ -196,21 +196,21 @@ namespace Manager
                             switch (item.Value[0] as string)
                             {
                                 case "Int":
-                                    objects[index] = Int32.Parse(temp[index]);
+                                    objects[index] = Int32.Parse(fields[index]);
                                     break;
                                 case "Float":
-                                    objects[index] = float.Parse(temp[index]);
+                                    objects[index] = float.Parse(fields[index]);
                                     break;
                                 case "String":
-                                    objects[index] = temp[index];
+                                    objects[index] = fields[index];
                                     break;
                                 case "Date - dd/mm/YYYY":
                                     // Day first in any culture, so "03/04/2020" is April 3. An
                                     // unparsable date is stored as "" and does not fail the load.
-                                    try { objects[index] = DateTime.ParseExact(temp[index], "d/M/yyyy", CultureInfo.InvariantCulture); } catch { objects[index] = ""; }
+                                    try { objects[index] = DateTime.ParseExact(fields[index], "d/M/yyyy", CultureInfo.InvariantCulture); } catch { objects[index] = ""; }
                                     break;
                                 case "Hex":
-                                    objects[index] = temp[index];
+                                    objects[index] = fields[index];
                                     break;
                                 default:
                                     // A tag with no case leaves the slot null.
@@ -222,15 +222,15 @@ namespace Manager
                         }
                         catch (Exception e)
                         {
-                            foreach (var row in temp)
+                            foreach (var field in fields)
                             {
-                                Trace.WriteLine(row);
+                                Trace.WriteLine(field);
                             }
 
                             Trace.WriteLine(string.Format("Failed to convert {0} on row {1} from '{2}' to an {3}", 
                                 item.Key, 
                                 index, 
-                                temp[index], 
+                                fields[index], 
                                 item.Value[0]));
                             Trace.WriteLine(e.ToString());
                             // Emptied so callers never see a partly loaded database.
