@@ -946,7 +946,7 @@ namespace Manager.ViewModels
             {
                 // The bytes as read from the probe, taken before a case's EncodeDatatype replaces
                 // the register's ValueBuff with the payload.
-                var _read = (byte[])_probe.ModbusMemory.GetModbusRegisterValueBuff(configuration);
+                var _read = _probe.ModbusMemory.GetModbusRegisterValueBuff(configuration);
                 switch (configuration)
                 {
                     case "Device_Name":
