@@ -185,7 +185,7 @@ namespace Manager.ViewModels
             {
                 Properties.Settings.Default.baudRate = Int32.Parse(SettingsSelectedBaudRate.Baud);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 System.Diagnostics.Trace.WriteLine("Failed to parse baud rate to an int.");
             }
@@ -194,7 +194,7 @@ namespace Manager.ViewModels
             {
                 Properties.Settings.Default.parity = SettingsSelectedParity.Parity;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 System.Diagnostics.Trace.WriteLine("Failed to parse baud rate to an int.");
             }
@@ -203,7 +203,7 @@ namespace Manager.ViewModels
             {
                 Properties.Settings.Default.stopBits = Int32.Parse(SettingsSelectedStopBit.StopBits);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 System.Diagnostics.Trace.WriteLine("Failed to parse baud rate to an int.");
             }
